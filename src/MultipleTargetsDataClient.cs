@@ -16,30 +16,9 @@ namespace Lorlatro.DataTransfer.Client
         public MultipleTargetsDataClient(IEnumerable<IPEndPoint> remoteEndPoints,
             ILogger? logger = null,
             IEnumerable<string>? clientIds = null)
+            // A null cache for each endpoint gives a plain client whose events are forwarded.
+            : this(remoteEndPoints, remoteEndPoints?.Select(p => (IReliableMessageCache?)null), logger, clientIds)
         {
-            remoteEndPoints.ShouldBeNotNullArgument(nameof(remoteEndPoints));
-            // Each endpoint must be non-null, since each one becomes a socket target.
-            remoteEndPoints.ShouldEachSatisfy(r => r != null);
-
-            this.RemoteServers = remoteEndPoints.ToArray();
-
-            // Client i here is built from endpoint i, so ids and endpoints line up by position.
-            _clients = remoteEndPoints
-                .Select(p => new SimpleDataClient(p, logger) as IDataClient)
-                .ToList();
-
-            _logger = logger;
-
-            // Without ids, clients are named "Sender-0", "Sender-1", … by position, so log lines
-            // can be told apart.
-            if (clientIds == null)
-            {
-                _clients.ForEach((c, i) => c.ClientId = "Sender-" + i);
-            }
-            else
-            {
-                (_clients, clientIds).ForEachPair((c, id) => c.ClientId = id);
-            }
         }
 
         /// <summary>
@@ -63,6 +42,7 @@ namespace Lorlatro.DataTransfer.Client
             IEnumerable<string>? clientIds = null)
         {
             remoteEndPoints.ShouldBeNotNullArgument(nameof(remoteEndPoints));
+            // Each endpoint must be non-null, since each one becomes a socket target.
             remoteEndPoints.ShouldEachSatisfy(r => r != null);
             caches.ShouldBeNotNullArgument(nameof(caches));
 
@@ -112,6 +92,8 @@ namespace Lorlatro.DataTransfer.Client
                 }
             }
 
+            // Without ids, clients are named "Sender-0", "Sender-1", … by position, so log lines
+            // can be told apart.
             if (clientIds == null)
             {
                 _clients.ForEach((c, i) => c.ClientId = "Sender-" + i);

@@ -106,9 +106,9 @@ namespace Lorlatro.DataTransfer.Client
                 sendMessage(msg);
                 _sendingBeginSignal.Set();
 
-                // Dequeue blocks while the queue is empty, so after Stop this loop ends only once
-                // one more message is taken.
-                while (this._allowAppending)
+                // Keeps sending after Stop, so resent messages still go out; after Close the loop
+                // ends once one more message is taken, since Dequeue blocks while the queue is empty.
+                while (!this._closed)
                 {
                     msg = getNextMessage();
                     sendMessage(msg);
@@ -208,11 +208,11 @@ namespace Lorlatro.DataTransfer.Client
 
             try
             {
+                // Closed is set before the socket is closed, which makes the blocked Receive
+                // throw, so the workers see the flag and take it as the end, not as an error.
+                _closed = true;
                 _sendingSocket.Close();
                 _sendingSocket.Dispose();
-                // Closed is set only after the socket is closed, which makes the blocked Receive
-                // throw and the workers see the flag.
-                _closed = true;
                 logAndReport(" 已关闭.");
             }
             catch (Exception ex)

@@ -47,5 +47,23 @@ namespace Lorlatro.DataTransfer.Client.Tests
             confirmedServer.Stop();
             plainServer.Stop();
         }
+
+        [Fact]
+        public void PlainOnlyConstructorForwardsTheInnerClientsProgress()
+        {
+            var server = new ReceivingServer(0, new LineRecorder());
+            server.Start();
+            var client = new MultipleTargetsDataClient(new[] { new IPEndPoint(IPAddress.Loopback, server.Port) });
+            var infos = new ConcurrentQueue<string>();
+            client.RuntimeInfoUpdated += (s, e) => infos.Enqueue(e.RuntimeInfo);
+
+            client.Start();
+            client.Append("丙");
+
+            Assert.True(Wait.Until(() => infos.Contains("Sender-0 已发出: 丙.")));
+            Assert.Contains($"Sender-0 将发送给 127.0.0.1:{server.Port}.", infos);
+            client.Close();
+            server.Stop();
+        }
     }
 }

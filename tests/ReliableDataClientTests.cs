@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using Lorlatro.DataTransfer.Stubs;
 using Xunit;
@@ -22,6 +23,8 @@ namespace Lorlatro.DataTransfer.Client.Tests
             var client = new ReliableDataClient(new IPEndPoint(IPAddress.Loopback, server.Port), cache);
             var confirmed = new ConcurrentQueue<long>();
             client.MessageRecievingConfirm += (s, e) => confirmed.Enqueue(e.MsgId);
+            var errors = new ConcurrentQueue<string>();
+            client.ErrorOccured += (s, e) => errors.Enqueue(e.ErrorTitle);
 
             client.Start();
             client.Append("一");
@@ -37,6 +40,8 @@ namespace Lorlatro.DataTransfer.Client.Tests
             client.Stop();
             Assert.True(client.Completed);
             client.Close();
+            Thread.Sleep(100);  // a receive broken by Close is reported, if at all, within this
+            Assert.Empty(errors);
             server.Stop();
         }
 
@@ -58,6 +63,21 @@ namespace Lorlatro.DataTransfer.Client.Tests
 
             Assert.True(Wait.Until(() => cache.Count() == 0 && connected));
             Assert.True(printed.Has(", first") && printed.Has(", second") && printed.Has(", third"));
+            client.Close();
+            server.Stop();
+        }
+
+        [Fact]
+        public void CompletesAfterStopOnceTheServerIsBack()
+        {
+            var (client, cache, infos, port) = appendThreeWithNoServer();
+            Assert.True(Wait.Until(() => infos.Any(i => i.Contains("重新入队"))));
+            client.Stop();
+
+            var server = new ReceivingServer(port, new LineRecorder());
+            server.Start();
+
+            Assert.True(Wait.Until(() => client.Completed));
             client.Close();
             server.Stop();
         }
