@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using ijw.Next;
 
 namespace Lorlatro.DataTransfer.Client
 {
@@ -19,8 +18,6 @@ namespace Lorlatro.DataTransfer.Client
 
         public ReliableMessage(string text)
         {
-            text.ShouldBeNotNullArgument(nameof(text));
-
             this.Id = Interlocked.Increment(ref _lastId);
             this.Time = DateTime.Now;
             this.Datagram = BitConverter.GetBytes(this.Id)
