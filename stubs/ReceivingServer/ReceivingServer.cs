@@ -81,7 +81,7 @@ namespace Lorlatro.DataTransfer.Stubs
                     }
 
                     var text = Encoding.UTF8.GetString(datagram, headerLength, datagram.Length - headerLength);
-                    _output.WriteLine($"可靠消息: id {BitConverter.ToInt64(datagram, 0)}, {time:yyyy-MM-dd HH:mm:ss.fff}, {text}");
+                    _output.WriteLine($"可靠消息: id {BitConverter.ToInt64(datagram, 0)}, {time.ToString(ReliableMessage.TIME_TEMPLATE)}, {text}");
 
                     // The confirmation: the id and the time, as they came.
                     _udp.Send(datagram, headerLength, sender);
