@@ -130,8 +130,8 @@ namespace Lorlatro.DataTransfer.Client
         }
 
         /// <summary>
-        /// Confirming clients get the call without waiting on it; plain clients take the text at
-        /// once.
+        /// Confirming clients get the call without waiting on it, though a refusal is thrown at
+        /// once; plain clients take the text at once.
         /// </summary>
         public void AppendAsync(string tosend)
         {
@@ -141,7 +141,8 @@ namespace Lorlatro.DataTransfer.Client
             {
                 if (client is IReliableDataClient rclient)
                 {
-                    rclient.AppendAsync(tosend);
+                    var appending = rclient.AppendAsync(tosend);
+                    if (appending.IsFaulted) appending.GetAwaiter().GetResult();
                 }
                 else
                 {

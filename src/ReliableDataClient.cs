@@ -57,7 +57,15 @@ namespace Lorlatro.DataTransfer.Client
         public event EventHandler<RuntimeInfoUpdatedEventArgs>? RuntimeInfoUpdated;
 
         // 方法实现
-        public void Append(string toSend) => this.AppendAsync(toSend);
+        /// <summary>
+        /// A refusal (not started, or no text) is thrown to the caller at once; the rest of the
+        /// append is not waited on.
+        /// </summary>
+        public void Append(string toSend)
+        {
+            var appending = this.AppendAsync(toSend);
+            if (appending.IsFaulted) appending.GetAwaiter().GetResult();
+        }
 
         /// <summary>
         /// The message is cached before it is queued, so a sent message is always one the resend
@@ -209,8 +217,10 @@ namespace Lorlatro.DataTransfer.Client
             try
             {
                 // Closed is set before the socket is closed, which makes the blocked Receive
-                // throw, so the workers see the flag and take it as the end, not as an error.
+                // throw, so the workers see the flag and take it as the end, not as an error; a
+                // receiver still waiting for the first send is let go to see it too.
                 _closed = true;
+                _sendingBeginSignal.Set();
                 _sendingSocket.Close();
                 _sendingSocket.Dispose();
                 logAndReport(" 已关闭.");

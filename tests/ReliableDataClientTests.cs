@@ -89,6 +89,9 @@ namespace Lorlatro.DataTransfer.Client.Tests
 
             var notStarted = await Assert.ThrowsAsync<Exception>(() => client.AppendAsync("x"));
             Assert.Contains("没有启动", notStarted.Message);
+            Assert.Contains("没有启动", Assert.Throws<Exception>(() => client.Append("x")).Message);
+            var targets = new MultipleTargetsDataClient(new[] { new IPEndPoint(IPAddress.Loopback, 0) }, new[] { new MemoryMessageCache() });
+            Assert.Throws<Exception>(() => targets.AppendAsync("x"));
 
             client.Close();
             Assert.Throws<Exception>(() => client.Start());
