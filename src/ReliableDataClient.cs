@@ -87,7 +87,7 @@ namespace Lorlatro.DataTransfer.Client
 
                 this.logAndReport($"新消息: id {msg.Id}");
 
-                await this.saveMessageFromCacheAsync(msg);
+                await this.saveMessageToCacheAsync(msg);
                 this.enqueueMessage(msg);
             }
             catch (Exception ex)
@@ -385,7 +385,7 @@ namespace Lorlatro.DataTransfer.Client
         }
 
         // 缓存管理
-        private async Task saveMessageFromCacheAsync(IMessage msg)
+        private async Task saveMessageToCacheAsync(IMessage msg)
         {
             // An async cache is used through its async methods; otherwise the sync ones run on
             // this thread.
