@@ -368,7 +368,7 @@ namespace Lorlatro.DataTransfer.Client
                 {
                     return ReliableMessage.INVALID_ID;
                 }
-                catch (SocketException ex) when (!_closed && ex.ErrorCode == 10054)
+                catch (SocketException ex) when (!_closed && ex.ErrorCode == (int)SocketError.ConnectionReset)
                 {
                     this.logAndReport($"发送失败: 远程主机关闭.");
                     continue;
